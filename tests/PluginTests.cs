@@ -13,7 +13,7 @@ using Xunit;
 namespace CysaLia.ClassicSnap.Tests
 {
     /// <summary>
-    /// The plug-in's jobs, run as the example host joins it. Each test starts as a new process
+    /// What the plug-in does, run as the example host joins it. Each test starts as a new process
     /// would: no patches, no config files, ESP not loaded and in Auto.
     /// </summary>
     public class PluginTests
